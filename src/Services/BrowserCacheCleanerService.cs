@@ -42,13 +42,15 @@ public class BrowserCacheCleanerService
             Path.Combine(localAppData, "Microsoft", "Edge", "User Data", "ShaderCache")
         };
 
-        // Firefox roots are whole profile folders, so ScanDirectory only descends into subfolders
-        // whose path contains "cache2".
-        _browserPaths["Mozilla Firefox"] = new List<string>
+        // Firefox roots are the cache2 folders of each profile, so ScanDirectory only descends
+        // into subfolders whose path contains "cache2".
+        _browserPaths["Mozilla Firefox"] = new List<string>();
+        foreach (var profiles in new[] { Path.Combine(localAppData, "Mozilla", "Firefox", "Profiles"), Path.Combine(appData, "Mozilla", "Firefox", "Profiles") })
         {
-            Path.Combine(localAppData, "Mozilla", "Firefox", "Profiles"),
-            Path.Combine(appData, "Mozilla", "Firefox", "Profiles")
-        };
+            if (Directory.Exists(profiles))
+                foreach (var profile in Directory.GetDirectories(profiles))
+                    _browserPaths["Mozilla Firefox"].Add(Path.Combine(profile, "cache2"));
+        }
     }
 
     public async Task<List<CleanItem>> ScanAsync(IProgress<int>? progress = null)
