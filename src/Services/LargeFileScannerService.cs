@@ -1,0 +1,5 @@
+namespace CleanMaster.Services;
+
+public class LargeFileScannerService
+{
+}
