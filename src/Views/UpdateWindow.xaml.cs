@@ -82,7 +82,6 @@ public partial class UpdateWindow : Window
 
     private void RemindLaterButton_Click(object sender, RoutedEventArgs e)
     {
-        DialogResult = false;
         Close();
     }
 }
