@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -37,6 +38,25 @@ public class CleanerTests
         Assert.Equal(1, await new SystemTempCleanerService().CleanAsync(items));
         Assert.True(Directory.Exists(blocked));
         Assert.False(File.Exists(file));
+    }
+
+    [Fact]
+    public async Task SystemTemp_ReadsTempFolderOnceWhenItIsLocalAppDataTemp()
+    {
+        var localTemp = Path.Combine(Scratch.Data, "Temp");
+        var file = Scratch.WriteFile(Path.Combine(localTemp, "once.tmp"), 5);
+        Environment.SetEnvironmentVariable("TMPDIR", localTemp);
+        try
+        {
+            var items = (await new SystemTempCleanerService().ScanAsync()).Where(i => i.Path == file).ToList();
+
+            Assert.Equal(5L, Assert.Single(items).Size);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", Scratch.Temp);
+            File.Delete(file);
+        }
     }
 
     [Fact]

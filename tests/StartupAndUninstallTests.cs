@@ -42,6 +42,25 @@ public class StartupAndUninstallTests
     }
 
     [Fact]
+    public void Uninstall_MsiExecCommandPassesOnlyItsArguments()
+    {
+        var bin = Path.Combine(Scratch.Root, "bin");
+        var record = Path.Combine(bin, "msi-args.txt");
+        WriteRecorder(Path.Combine(bin, "msiexec.exe"), record);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            Assert.True(new UninstallService().Uninstall(new InstalledApp { UninstallString = "MsiExec.exe /X{ABC}" }).success);
+            Assert.Equal("/X{ABC}", WaitForRecord(record));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
     public void Uninstall_WithoutCommandFails()
     {
         Assert.Equal((false, "未找到卸载程序"), new UninstallService().Uninstall(new InstalledApp()));

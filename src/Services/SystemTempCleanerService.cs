@@ -22,12 +22,14 @@ namespace CleanMaster.Services
 
         private void InitializeTempPaths()
         {
-            // The user temp folder and LocalApplicationData\Temp are often the same folder, so the
-            // same files can be listed twice.
             _tempPaths.Add(Path.GetTempPath());
             _tempPaths.Add(Environment.GetFolderPath(Environment.SpecialFolder.InternetCache));
             _tempPaths.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp"));
-            _tempPaths.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp"));
+            // The user temp folder is usually LocalApplicationData\Temp itself, which is then not
+            // read a second time.
+            var localTemp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp");
+            if (!string.Equals(Path.TrimEndingDirectorySeparator(Path.GetTempPath()), localTemp, StringComparison.OrdinalIgnoreCase))
+                _tempPaths.Add(localTemp);
             
             var prefetchPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Prefetch");
             if (Directory.Exists(prefetchPath))

@@ -231,9 +231,8 @@ namespace CleanMaster.Services
             
             if (command.StartsWith("msiexec", StringComparison.OrdinalIgnoreCase))
             {
-                // Strips the 7 characters of "msiexec", so "MsiExec.exe /X{...}" leaves ".exe
-                // /X{...}" as its argument text.
-                var args = command.Substring(7).Trim();
+                // Strips "msiexec" or "msiexec.exe", so "MsiExec.exe /X{...}" leaves "/X{...}".
+                var args = Regex.Replace(command, @"^msiexec(\.exe)?", "", RegexOptions.IgnoreCase).Trim();
                 return ("msiexec.exe", args);
             }
             

@@ -454,7 +454,7 @@ public class MainViewModel : ViewModelBase
                         if (skipped > 0)
                         {
                             // 找出未清理的文件
-                            var notCleanedItems = itemsToClean.Skip(cleaned).ToList();
+                            var notCleanedItems = itemsToClean.Where(i => System.IO.File.Exists(i.Path)).ToList();
                             allFailedItems.AddRange(notCleanedItems);
                             totalCleaned += cleaned;
                             totalSkipped += skipped;
