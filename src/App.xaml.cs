@@ -36,6 +36,12 @@ namespace CleanMaster
             // 初始化语言服务
             LanguageService.Instance.Initialize();
 
+            var settings = SettingsService.Instance.Current;
+            if (settings.AutoCleanEnabled)
+            {
+                new AutoTaskService().StartScheduledClean(settings.AutoCleanIntervalMinutes / 60);
+            }
+
             _updateService = new UpdateService();
 
             // 启动就创建主窗口

@@ -9,6 +9,7 @@ namespace CleanMaster
         public MainWindow()
         {
             InitializeComponent();
+            DataContext = new ViewModels.MainViewModel();
             // Closing the main window ends the whole process, even if other windows are still
             // open.
             Closed += MainWindow_Closed;

@@ -27,6 +27,16 @@ public class SettingsAndHistoryTests
     }
 
     [Fact]
+    public void ScheduledClean_IsOneTimerAcrossInstances()
+    {
+        new AutoTaskService().StartScheduledClean(24);
+        Assert.True(new AutoTaskService().IsScheduledCleanRunning());
+
+        new AutoTaskService().StopScheduledClean();
+        Assert.False(new AutoTaskService().IsScheduledCleanRunning());
+    }
+
+    [Fact]
     public void History_KeepsNewestHundredSumsThemAndReadsThemBack()
     {
         var service = new CleanHistoryService();

@@ -13,11 +13,14 @@ namespace CleanMaster.Services;
 /// </summary>
 public class AutoTaskService
 {
-    private System.Timers.Timer? _cleanTimer;
+    /// <summary>
+    /// Static, so the instance in SettingsWindow and the one at startup share one timer.
+    /// </summary>
+    private static System.Timers.Timer? _cleanTimer;
     private readonly string _appName = "CleanMaster";
     private readonly string _appPath;
 
-    public event EventHandler<string>? AutoCleanTriggered;
+    public static event EventHandler<string>? AutoCleanTriggered;
 
     public AutoTaskService()
     {

@@ -47,6 +47,11 @@ public class MainViewModel : ViewModelBase
         // CanExecute.
         CleanCommand = new RelayCommand(async _ => await CleanAsync(), _ => !IsCleaning && TotalJunkCount > 0);
         QuickCleanCommand = new RelayCommand(async _ => await QuickCleanAsync(), _ => !IsCleaning);
+        // The scheduled clean fires on a pool thread and runs the quick clean on the UI thread.
+        AutoTaskService.AutoCleanTriggered += (_, _) => System.Windows.Application.Current?.Dispatcher.InvokeAsync(() =>
+        {
+            if (QuickCleanCommand.CanExecute(null)) QuickCleanCommand.Execute(null);
+        });
     }
 
     #region 属性
