@@ -56,7 +56,7 @@ namespace CleanMaster.Services
     public class UpdateService
     {
         private readonly HttpClient _httpClient;
-        private readonly string _apiBaseUrl = "https://www.updates.example/api/front/client";
+        private readonly string _apiBaseUrl = Environment.GetEnvironmentVariable("CLEANMASTER_API_URL") ?? "https://www.updates.example/api/front/client";
         private readonly string _currentVersion = "1.0.3";
         private string _clientId;
         
