@@ -27,6 +27,7 @@ internal static class Scratch
             Directory.CreateDirectory(Path.Combine(Root, folder));
             Environment.SetEnvironmentVariable(variable, Path.Combine(Root, folder));
         }
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
     }
 
     /// <summary>Writes a file of the given length under the scratch folder and returns its path.</summary>
