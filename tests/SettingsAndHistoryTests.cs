@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using CleanMaster.Models;
@@ -37,13 +38,19 @@ public class SettingsAndHistoryTests
     }
 
     [Fact]
-    public void History_KeepsNewestHundredSumsThemAndReadsThemBack()
+    public void History_KeepsNewestHundredWithinRetentionSumsThemAndReadsThemBack()
     {
+        SettingsService.Instance.SaveSettings(new AppSettings { HistoryRetentionDays = 7 });
         var service = new CleanHistoryService();
         service.ClearHistory();
 
+        service.AddRecord(new CleanHistoryRecord { CleanTime = DateTime.Now.AddDays(-6), TotalSize = 1000, TotalCount = 1, Description = "kept" });
+        service.AddRecord(new CleanHistoryRecord { CleanTime = DateTime.Now.AddDays(-8), TotalSize = 1000, TotalCount = 1, Description = "old" });
+        service.AddRecord(new CleanHistoryRecord { CleanTime = DateTime.Now, TotalSize = 1, TotalCount = 1, Description = "new" });
+        Assert.Equal(new[] { "new", "kept" }, service.GetAllRecords().Select(r => r.Description));
+
         for (int i = 1; i <= 101; i++)
-            service.AddRecord(new CleanHistoryRecord { TotalSize = i, TotalCount = 1, Description = i.ToString() });
+            service.AddRecord(new CleanHistoryRecord { CleanTime = DateTime.Now, TotalSize = i, TotalCount = 1, Description = i.ToString() });
 
         var records = new CleanHistoryService().GetAllRecords();
         Assert.Equal(100, records.Count);

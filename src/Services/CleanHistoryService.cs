@@ -7,7 +7,7 @@ using CleanMaster.Models;
 namespace CleanMaster.Services;
 
 /// <summary>
-/// Keeps the newest record first, at most 100, saved to clean_history.json after every change.
+/// Keeps the newest record first, at most 100 and none older than HistoryRetentionDays, saved to clean_history.json after every change.
 /// </summary>
 public class CleanHistoryService
 {
@@ -31,6 +31,8 @@ public class CleanHistoryService
         // Inserting at 0 then trimming from 100 drops the oldest records.
         if (_history.Count > 100)
             _history.RemoveRange(100, _history.Count - 100);
+        var oldest = DateTime.Now.AddDays(-SettingsService.Instance.Current.HistoryRetentionDays);
+        _history.RemoveAll(r => r.CleanTime < oldest);
         SaveHistory();
     }
 

@@ -25,6 +25,7 @@ public class MainViewModel : ViewModelBase
     private readonly RegistryCleanerService _registryCleaner;
     private readonly SoftwareCacheCleanerService _softwareCacheCleaner;
     private readonly UpdateService _updateService;
+    private readonly CleanHistoryService _cleanHistory;
 
     public MainViewModel()
     {
@@ -36,6 +37,7 @@ public class MainViewModel : ViewModelBase
         _registryCleaner = new RegistryCleanerService();
         _softwareCacheCleaner = new SoftwareCacheCleanerService();
         _updateService = new UpdateService();
+        _cleanHistory = new CleanHistoryService();
 
         ScanResults = new ObservableCollection<ScanResult>();
         CleanItems = new ObservableCollection<CleanItem>();
@@ -413,6 +415,10 @@ public class MainViewModel : ViewModelBase
     /// </summary>
     private async Task CleanAsync()
     {
+        var settings = SettingsService.Instance.Current;
+        if (settings.ConfirmBeforeClean && System.Windows.MessageBox.Show("确定要清理选中的项目吗？", "确认清理",
+            System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes) return;
+
         IsCleaning = true;
         ScanStatusMessage = "正在清理...";
 
@@ -484,6 +490,11 @@ public class MainViewModel : ViewModelBase
             // 记录清理统计
             long cleanedSize = selectedResults.Sum(r => r.TotalSize);
             _updateService.RecordClean(cleanedSize, totalCleaned);
+            if (settings.SaveHistory)
+                _cleanHistory.AddRecord(new CleanHistoryRecord { CleanTime = DateTime.Now, TotalSize = cleanedSize, TotalCount = totalCleaned,
+                    Categories = selectedResults.Select(r => r.CategoryName).ToList(), Description = ScanStatusMessage });
+            if (settings.ShowNotificationAfterClean)
+                System.Windows.MessageBox.Show(ScanStatusMessage, "清理完成", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             
             // 发送后端统计（心跳）
             try
