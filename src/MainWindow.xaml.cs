@@ -51,10 +51,8 @@ namespace CleanMaster
 
         private void MainWindow_Closed(object? sender, EventArgs e)
         {
+            // Shutdown closes the other windows and then runs App.OnExit (exit heartbeat, mutex).
             System.Windows.Application.Current.Shutdown();
-            // Environment.Exit(0) terminates right away, so code placed after this line never
-            // runs.
-            Environment.Exit(0);
         }
 
         private void SettingsButton_Click(object sender, RoutedEventArgs e)

@@ -60,6 +60,20 @@ public class CleanerTests
     }
 
     [Fact]
+    public void MainView_StartsNoScanOrCleanWhileOneRuns()
+    {
+        var view = new ViewModels.MainViewModel { IsScanning = true };
+        Assert.False(view.QuickCleanCommand.CanExecute(null));
+
+        view.IsScanning = false;
+        view.IsCleaning = true;
+        Assert.False(view.ScanCommand.CanExecute(null));
+
+        view.IsCleaning = false;
+        Assert.True(view.ScanCommand.CanExecute(null) && view.QuickCleanCommand.CanExecute(null));
+    }
+
+    [Fact]
     public async Task BrowserCache_ListsCacheFilesButNotDatabasesAndOnlyFirefoxCache2()
     {
         var chrome = Path.Combine(Scratch.Data, "Google", "Chrome", "User Data", "Default", "Cache");

@@ -29,7 +29,7 @@ public class StartupAndUninstallTests
     }
 
     [Fact]
-    public void Uninstall_StartsQuotedUninstallerWithItsArguments()
+    public void Uninstall_StartsQuotedAndUnquotedUninstallerWithItsArguments()
     {
         var folder = Path.Combine(Scratch.Root, "Program Files", "App");
         var record = Path.Combine(folder, "args.txt");
@@ -39,6 +39,10 @@ public class StartupAndUninstallTests
 
         Assert.True(ok);
         Assert.Equal("/S /D=x", WaitForRecord(record));
+
+        File.Delete(record);
+        Assert.True(new UninstallService().Uninstall(new InstalledApp { UninstallString = $"{uninstaller} /S" }).success);
+        Assert.Equal("/S", WaitForRecord(record));
     }
 
     [Fact]

@@ -100,7 +100,7 @@ public class AutoTaskService
         AutoCleanTriggered?.Invoke(this, "定时清理任务触发");
     }
 
-    public void SaveSettings(bool autoStart, int cleanInterval)
+    public bool SaveSettings(bool autoStart, int cleanInterval)
     {
         try
         {
@@ -108,8 +108,9 @@ public class AutoTaskService
             var settings = new { AutoStart = autoStart, CleanInterval = cleanInterval };
             var json = JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(settingsPath, json);
+            return true;
         }
-        catch { }
+        catch { return false; }
     }
 
     public (bool autoStart, int cleanInterval) LoadSettings()

@@ -178,39 +178,35 @@ namespace CleanMaster.Services
             var checkItem = _checkItems.Find(ci => item.Path.Contains(ci.SubKeyPath));
             if (checkItem != null)
             {
-                try
+                // Opened writable; if access is denied the exception reaches CleanAsync, which then
+                // does not count the item as cleaned.
+                using var key = checkItem.RootKey.OpenSubKey(checkItem.SubKeyPath, true);
+                if (key != null)
                 {
-                    // Opened writable; if access is denied the outer catch swallows it and the
-                    // item still counts as cleaned in CleanAsync.
-                    using var key = checkItem.RootKey.OpenSubKey(checkItem.SubKeyPath, true);
-                    if (key != null)
+                    // 清理所有值
+                    foreach (var valueName in key.GetValueNames())
                     {
-                        // 清理所有值
-                        foreach (var valueName in key.GetValueNames())
+                        try
                         {
-                            try
-                            {
-                                // Each value is deleted on its own so one failure does not stop
-                                // the rest; the key itself is kept.
-                                key.DeleteValue(valueName);
-                            }
-                            catch { }
+                            // Each value is deleted on its own so one failure does not stop
+                            // the rest; the key itself is kept.
+                            key.DeleteValue(valueName);
                         }
+                        catch { }
+                    }
 
-                        // 清理所有子键
-                        foreach (var subKeyName in key.GetSubKeyNames())
+                    // 清理所有子键
+                    foreach (var subKeyName in key.GetSubKeyNames())
+                    {
+                        try
                         {
-                            try
-                            {
-                                // Removes the whole subtree under each child key, not only its
-                                // values.
-                                key.DeleteSubKeyTree(subKeyName);
-                            }
-                            catch { }
+                            // Removes the whole subtree under each child key, not only its
+                            // values.
+                            key.DeleteSubKeyTree(subKeyName);
                         }
+                        catch { }
                     }
                 }
-                catch { }
             }
         }
 

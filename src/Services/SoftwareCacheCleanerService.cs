@@ -159,10 +159,9 @@ namespace CleanMaster.Services
                             {
                                 try
                                 {
-                                    // All files in every subfolder are listed at once, so one
-                                    // unreadable subfolder makes this call throw and drops the
-                                    // whole folder.
-                                    var files = Directory.GetFiles(cachePath, "*.*", SearchOption.AllDirectories);
+                                    // All files in every subfolder are listed at once; unreadable
+                                    // subfolders are left out.
+                                    var files = Directory.GetFiles(cachePath, "*.*", SystemTempCleanerService.AllFiles);
                                     foreach (var file in files)
                                     {
                                         try
@@ -228,14 +227,12 @@ namespace CleanMaster.Services
                 for (int i = 0; i < totalItems; i++)
                 {
                     var item = items[i];
-                    // Every selected item is passed to File.Delete regardless of category, so only
-                    // file items belong in this list.
-                    if (item.IsSelected)
+                    // Every selected file that still exists is passed to File.Delete regardless of
+                    // category, so only file items belong in this list; one already gone is not counted.
+                    if (item.IsSelected && File.Exists(item.Path))
                     {
                         try
                         {
-                            // File.Delete does not throw for a file that is already gone, so such
-                            // items still add to the count.
                             File.Delete(item.Path);
                             deletedCount++;
                         }

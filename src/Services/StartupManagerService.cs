@@ -25,6 +25,8 @@ namespace CleanMaster.Services
         /// </summary>
         private const string DisabledRegKey = @"SOFTWARE\LorvoRio\DisabledStartup";
 
+        private const string Wow64RunKey = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Run";
+
         /// <summary>
         /// Matched as substrings of both the value name and its command, case-insensitively, so
         /// "services" also marks any command whose path contains that word.
@@ -76,11 +78,9 @@ namespace CleanMaster.Services
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run",
                     StartupSource.RegistryLocalMachine);
 
-                // The WOW6432Node key is tagged RegistryLocalMachine like the native key, but
-                // Disable and Enable only open the native Run path, so values from this key are
-                // not moved by them.
-                ScanRegistryKey(items, Registry.LocalMachine,
-                    @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Run",
+                // The WOW6432Node key is tagged RegistryLocalMachine like the native key; Disable
+                // and Enable use it for a value that the native key does not hold.
+                ScanRegistryKey(items, Registry.LocalMachine, Wow64RunKey,
                     StartupSource.RegistryLocalMachine);
 
                 var startupFolder = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
@@ -301,6 +301,7 @@ namespace CleanMaster.Services
                 ? Registry.CurrentUser
                 : Registry.LocalMachine;
             var hiveName = item.Source == StartupSource.RegistryCurrentUser ? "HKCU" : "HKLM";
+            if (hiveName == "HKLM" && !HasValue(hive, keyPath, item.Name)) keyPath = Wow64RunKey;
             var disabledPath = $@"{DisabledRegKey}\{hiveName}_{keyPath.Replace('\\', '_')}";
 
             // Opening HKLM for writing needs administrator rights. Without them this throws and
@@ -308,13 +309,14 @@ namespace CleanMaster.Services
             using var sourceKey = hive.OpenSubKey(keyPath, true);
             if (sourceKey == null) return false;
 
-            var value = sourceKey.GetValue(item.Name);
+            // Read unexpanded and written back with its kind, so an expandable string stays one.
+            var value = sourceKey.GetValue(item.Name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
             if (value == null) return false;
 
             // The copy is written before the original is deleted, so a failure in between leaves a
             // duplicate, never a lost entry.
             using var disabledKey = Registry.CurrentUser.CreateSubKey(disabledPath);
-            disabledKey.SetValue(item.Name, value);
+            disabledKey.SetValue(item.Name, value, sourceKey.GetValueKind(item.Name));
             sourceKey.DeleteValue(item.Name, false);
             return true;
         }
@@ -326,20 +328,28 @@ namespace CleanMaster.Services
                 ? Registry.CurrentUser
                 : Registry.LocalMachine;
             var hiveName = item.Source == StartupSource.RegistryCurrentUser ? "HKCU" : "HKLM";
+            if (hiveName == "HKLM" && !HasValue(Registry.CurrentUser, $@"{DisabledRegKey}\HKLM_{keyPath.Replace('\\', '_')}", item.Name))
+                keyPath = Wow64RunKey;
             var disabledPath = $@"{DisabledRegKey}\{hiveName}_{keyPath.Replace('\\', '_')}";
 
             using var disabledKey = Registry.CurrentUser.OpenSubKey(disabledPath, true);
             if (disabledKey == null) return false;
 
-            var value = disabledKey.GetValue(item.Name);
+            var value = disabledKey.GetValue(item.Name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
             if (value == null) return false;
 
             using var targetKey = hive.OpenSubKey(keyPath, true);
             // If the Run key cannot be opened the value is not restored, yet the parked copy is
             // still deleted and true is returned.
-            targetKey?.SetValue(item.Name, value);
+            targetKey?.SetValue(item.Name, value, disabledKey.GetValueKind(item.Name));
             disabledKey.DeleteValue(item.Name, false);
             return true;
+        }
+
+        private static bool HasValue(RegistryKey hive, string keyPath, string name)
+        {
+            using var key = hive.OpenSubKey(keyPath, false);
+            return key?.GetValue(name) != null;
         }
 
         private bool DisableFolderStartup(StartupItem item)

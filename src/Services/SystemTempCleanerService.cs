@@ -15,6 +15,15 @@ namespace CleanMaster.Services
     {
         private readonly List<string> _tempPaths = new();
 
+        /// <summary>
+        /// All files in every subfolder, as SearchOption.AllDirectories, but an unreadable subfolder
+        /// is skipped instead of ending the walk.
+        /// </summary>
+        internal static readonly EnumerationOptions AllFiles = new()
+        {
+            RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32
+        };
+
         public SystemTempCleanerService()
         {
             InitializeTempPaths();
@@ -60,15 +69,15 @@ namespace CleanMaster.Services
                         try
                         {
                             // Counting first lets progress be shown per file. If the count fails,
-                            // 100 is used, so the percentage can go past the path's share.
-                            totalFiles = Directory.GetFiles(tempPath, "*.*", SearchOption.AllDirectories).Length;
+                            // 100 is used, and the path's percentage is capped at 100.
+                            totalFiles = Directory.GetFiles(tempPath, "*.*", AllFiles).Length;
                         }
                         catch
                         {
                             totalFiles = 100;
                         }
 
-                        foreach (var file in Directory.EnumerateFiles(tempPath, "*.*", SearchOption.AllDirectories))
+                        foreach (var file in Directory.EnumerateFiles(tempPath, "*.*", AllFiles))
                         {
                             try
                             {
@@ -98,7 +107,7 @@ namespace CleanMaster.Services
                             {
                                 // Overall percent is (finished paths × 100 + percent of this path)
                                 // / path count, e.g. path 2 of 6 at 50% gives (100+50)/6 = 25.
-                                var fileProgress = (int)((double)processedFiles / totalFiles * 100);
+                                var fileProgress = Math.Min(100, (int)((double)processedFiles / totalFiles * 100));
                                 var pathProgress = (int)((double)(currentPath * 100 + fileProgress) / totalPaths);
                                 progress?.Report(pathProgress);
                             }
@@ -128,7 +137,8 @@ namespace CleanMaster.Services
                 for (int i = 0; i < totalItems; i++)
                 {
                     var item = items[i];
-                    if (item.IsSelected)
+                    // A file that is already gone is not counted as deleted.
+                    if (item.IsSelected && File.Exists(item.Path))
                     {
                         try
                         {
@@ -171,12 +181,12 @@ namespace CleanMaster.Services
 
         private string GetFileDescription(string path)
         {
-            // Checked in order with case-sensitive Contains; "Temp" matches first, so the Windows
+            // Checked in order, case-sensitively; "Temp" matches first, so the Windows
             // and local Temp folders all get this text.
             if (path.Contains("Temp")) return "临时文件,可安全删除";
             if (path.Contains("Prefetch")) return "预读取文件,清理可能影响启动速度";
             if (path.Contains("WER")) return "Windows错误报告文件";
-            if (path.Contains("InternetCache")) return "Internet缓存文件";
+            if (path == Environment.GetFolderPath(Environment.SpecialFolder.InternetCache)) return "Internet缓存文件";
             return "临时文件";
         }
     }

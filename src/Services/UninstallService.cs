@@ -204,7 +204,8 @@ namespace CleanMaster.Services
         {
             foreach (var keyword in SystemKeywords)
             {
-                if (name.Contains(keyword, StringComparison.OrdinalIgnoreCase))
+                // A keyword must not run on into further letters, so "KB" does not match "Kbox".
+                if (Regex.IsMatch(name, $"(?<![a-z]){Regex.Escape(keyword)}(?![a-z])", RegexOptions.IgnoreCase))
                     return true;
             }
             return false;
@@ -212,7 +213,7 @@ namespace CleanMaster.Services
 
         /// <summary>
         /// Splits a command into program and arguments: a leading quoted path, then "msiexec", then
-        /// the first space. Unquoted paths that contain spaces are cut at that space.
+        /// an unquoted path up to the first ".exe" that ends a word, then the first space.
         /// </summary>
         private (string exePath, string arguments) ParseCommand(string command)
         {
@@ -236,6 +237,12 @@ namespace CleanMaster.Services
                 return ("msiexec.exe", args);
             }
             
+            var exe = Regex.Match(command, @"^(.+?\.exe)(?:\s+(.*))?$", RegexOptions.IgnoreCase);
+            if (exe.Success)
+            {
+                return (exe.Groups[1].Value, exe.Groups[2].Value.Trim());
+            }
+
             var firstSpace = command.IndexOf(' ');
             if (firstSpace > 0)
             {

@@ -88,7 +88,9 @@ namespace CleanMaster.Services
         {
             try
             {
-                var key = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\LorvoRio", "ClientId", null)?.ToString();
+                // Without admin rights the ID was written to the per-user key, so that is read too.
+                var key = (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\LorvoRio", "ClientId", null)
+                    ?? Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\LorvoRio", "ClientId", null))?.ToString();
                 if (string.IsNullOrEmpty(key))
                 {
                     key = Guid.NewGuid().ToString();
@@ -149,9 +151,10 @@ namespace CleanMaster.Services
                 var response = await _httpClient.PostAsJsonAsync(url, heartbeat);
                 response.EnsureSuccessStatusCode();
                 
-                _sessionScans = 0;
-                _sessionCleanedSize = 0;
-                _sessionCleanedCount = 0;
+                // Only what was sent is taken off, so scans and cleans recorded meanwhile are kept.
+                _sessionScans -= heartbeat.TotalScans;
+                _sessionCleanedSize -= heartbeat.TotalCleanedSize;
+                _sessionCleanedCount -= heartbeat.TotalCleanedCount;
                 
                 return true;
             }

@@ -43,12 +43,13 @@ public class MainViewModel : ViewModelBase
         CleanItems = new ObservableCollection<CleanItem>();
 
         // Both command bodies are async void lambdas, so any exception must be caught inside
-        // ScanAsync or CleanAsync.
-        ScanCommand = new RelayCommand(async _ => await ScanAsync(), _ => !IsScanning);
+        // ScanAsync or CleanAsync. None starts while a scan or clean runs, so two scans never
+        // fill the same lists at once.
+        ScanCommand = new RelayCommand(async _ => await ScanAsync(), _ => !IsProcessing);
         // Cleaning stays disabled until a scan finds at least one item; the count setter re-raises
         // CanExecute.
-        CleanCommand = new RelayCommand(async _ => await CleanAsync(), _ => !IsCleaning && TotalJunkCount > 0);
-        QuickCleanCommand = new RelayCommand(async _ => await QuickCleanAsync(), _ => !IsCleaning);
+        CleanCommand = new RelayCommand(async _ => await CleanAsync(), _ => !IsProcessing && TotalJunkCount > 0);
+        QuickCleanCommand = new RelayCommand(async _ => await QuickCleanAsync(), _ => !IsProcessing);
         // The scheduled clean fires on a pool thread and runs the quick clean on the UI thread.
         AutoTaskService.AutoCleanTriggered += (_, _) => System.Windows.Application.Current?.Dispatcher.InvokeAsync(() =>
         {
@@ -426,6 +427,7 @@ public class MainViewModel : ViewModelBase
         {
             int totalCleaned = 0;
             int totalSkipped = 0;
+            long cleanedSize = 0;
             var allFailedItems = new System.Collections.Generic.List<CleanItem>();
             var selectedResults = ScanResults.Where(r => r.IsSelected).ToList();
             
@@ -435,8 +437,9 @@ public class MainViewModel : ViewModelBase
                 {
                     await _recycleBinCleaner.EmptyRecycleBinAsync();
                     // The whole bin is emptied regardless of per-item selection, so the full
-                    // scanned count is credited.
+                    // scanned count and size are credited.
                     totalCleaned += result.ItemCount;
+                    cleanedSize += result.TotalSize;
                 }
                 else if (result.Items != null && result.Items.Count > 0)
                 {
@@ -460,6 +463,7 @@ public class MainViewModel : ViewModelBase
                                 break;
                         }
                         
+                        cleanedSize += itemsToClean.Where(i => !System.IO.File.Exists(i.Path)).Sum(i => i.Size);
                         // 统计跳过的文件数
                         int skipped = itemsToClean.Count - cleaned;
                         if (skipped > 0)
@@ -488,7 +492,6 @@ public class MainViewModel : ViewModelBase
             }
             
             // 记录清理统计
-            long cleanedSize = selectedResults.Sum(r => r.TotalSize);
             _updateService.RecordClean(cleanedSize, totalCleaned);
             if (settings.SaveHistory)
                 _cleanHistory.AddRecord(new CleanHistoryRecord { CleanTime = DateTime.Now, TotalSize = cleanedSize, TotalCount = totalCleaned,
@@ -504,8 +507,11 @@ public class MainViewModel : ViewModelBase
             catch { }
             
             // Rescanning clears ScanResults and CleanItems, but allFailedItems was copied
-            // beforehand and stays valid for the deep-clean prompt.
+            // beforehand and stays valid for the deep-clean prompt. The clean's message is shown
+            // again after the rescan's.
+            var cleanMessage = ScanStatusMessage;
             await ScanAsync();
+            ScanStatusMessage = cleanMessage;
             
             // 如果有被跳过的文件，询问是否深度清理
             if (allFailedItems.Count > 0)
@@ -532,7 +538,9 @@ public class MainViewModel : ViewModelBase
                     }
                     
                     // 重新扫描
+                    var deepCleanMessage = ScanStatusMessage;
                     await ScanAsync();
+                    ScanStatusMessage = deepCleanMessage;
                 }
             }
         }

@@ -76,9 +76,8 @@ public class StartupViewModel : ViewModelBase
         try
         {
             _allItems = await _service.ScanAsync();
-            // False sorts before true, so system-required items come first, then the rest by name.
-            foreach (var item in _allItems.OrderBy(i => !i.IsSystemRequired).ThenBy(i => i.Name))
-                StartupItems.Add(item);
+            // The filter text still set is applied to the fresh scan.
+            ApplyFilter();
 
             StatusMessage = $"✅ 共发现 {TotalCount} 个启动项，其中 {EnabledCount} 个已启用，{DisabledCount} 个已禁用";
             // Count properties are computed, so their change must be raised by hand after the

@@ -22,9 +22,9 @@ namespace CleanMaster.Views
             LoadSettings();
         }
 
-        private void LoadSettings()
+        private void LoadSettings(AppSettings? shown = null)
         {
-            var s = _settingsService.Current;
+            var s = shown ?? _settingsService.Current;
 
             // 基础设置
             chkAutoClean.IsChecked = s.AutoCleanEnabled;
@@ -190,10 +190,8 @@ namespace CleanMaster.Views
 
             if (result == System.Windows.MessageBoxResult.Yes)
             {
-                // Reset changes the stored settings; the dialog then reloads its controls from
-                // them.
-                _settingsService.Reset();
-                LoadSettings();
+                // Only the controls show the defaults; the stored settings change when Save is clicked.
+                LoadSettings(new AppSettings());
                 System.Windows.MessageBox.Show(
                     (string)(Application.Current.TryFindResource("MsgResetDone") ?? "已恢复默认设置，点击保存生效。"),
                     (string)(Application.Current.TryFindResource("MsgSavedTitle") ?? "提示"),
