@@ -107,10 +107,10 @@ namespace CleanMaster.Services
                 using var key = checkItem.RootKey.OpenSubKey(checkItem.SubKeyPath, false);
                 if (key != null)
                 {
-                    var subKeys = key.GetValueNames();
+                    var valueNames = key.GetValueNames();
                     var subKeyNames = key.GetSubKeyNames();
 
-                    int totalValues = subKeys.Length + subKeyNames.Length;
+                    int totalValues = valueNames.Length + subKeyNames.Length;
                     
                     if (totalValues > 0)
                     {

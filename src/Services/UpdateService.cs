@@ -89,21 +89,21 @@ namespace CleanMaster.Services
             try
             {
                 // Without admin rights the ID was written to the per-user key, so that is read too.
-                var key = (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\LorvoRio", "ClientId", null)
+                var clientId = (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\LorvoRio", "ClientId", null)
                     ?? Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\LorvoRio", "ClientId", null))?.ToString();
-                if (string.IsNullOrEmpty(key))
+                if (string.IsNullOrEmpty(clientId))
                 {
-                    key = Guid.NewGuid().ToString();
+                    clientId = Guid.NewGuid().ToString();
                     try
                     {
-                        Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\LorvoRio", "ClientId", key);
+                        Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\LorvoRio", "ClientId", clientId);
                     }
                     catch
                     {
-                        Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\LorvoRio", "ClientId", key);
+                        Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\LorvoRio", "ClientId", clientId);
                     }
                 }
-                return key;
+                return clientId;
             }
             catch
             {
