@@ -186,53 +186,46 @@ namespace CleanMaster.Services
         /// </summary>
         public async Task<string> DownloadUpdateAsync(string updateUrl, IProgress<int>? progress)
         {
-            try
+            var tempPath = Path.Combine(Path.GetTempPath(), "LorvoRio_Update.exe");
+            
+            using (var response = await _httpClient.GetAsync(updateUrl, HttpCompletionOption.ResponseHeadersRead))
             {
-                var tempPath = Path.Combine(Path.GetTempPath(), "LorvoRio_Update.exe");
+                response.EnsureSuccessStatusCode();
                 
-                using (var response = await _httpClient.GetAsync(updateUrl, HttpCompletionOption.ResponseHeadersRead))
+                var totalBytes = response.Content.Headers.ContentLength ?? -1L;
+                var canReportProgress = totalBytes != -1L && progress != null;
+
+                using (var contentStream = await response.Content.ReadAsStreamAsync())
+                using (var fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
                 {
-                    response.EnsureSuccessStatusCode();
-                    
-                    var totalBytes = response.Content.Headers.ContentLength ?? -1L;
-                    var canReportProgress = totalBytes != -1L && progress != null;
+                    var totalRead = 0L;
+                    var buffer = new byte[8192];
+                    var isMoreToRead = true;
 
-                    using (var contentStream = await response.Content.ReadAsStreamAsync())
-                    using (var fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true))
+                    do
                     {
-                        var totalRead = 0L;
-                        var buffer = new byte[8192];
-                        var isMoreToRead = true;
-
-                        do
+                        var read = await contentStream.ReadAsync(buffer, 0, buffer.Length);
+                        if (read == 0)
                         {
-                            var read = await contentStream.ReadAsync(buffer, 0, buffer.Length);
-                            if (read == 0)
-                            {
-                                isMoreToRead = false;
-                            }
-                            else
-                            {
-                                await fileStream.WriteAsync(buffer, 0, read);
-                                totalRead += read;
+                            isMoreToRead = false;
+                        }
+                        else
+                        {
+                            await fileStream.WriteAsync(buffer, 0, read);
+                            totalRead += read;
 
-                                if (canReportProgress)
-                                {
-                                    var progressPercentage = (int)((totalRead * 100) / totalBytes);
-                                    progress.Report(progressPercentage);
-                                }
+                            if (canReportProgress)
+                            {
+                                var progressPercentage = (int)((totalRead * 100) / totalBytes);
+                                progress.Report(progressPercentage);
                             }
                         }
-                        while (isMoreToRead);
                     }
+                    while (isMoreToRead);
                 }
+            }
 
-                return tempPath;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            return tempPath;
         }
 
         /// <summary>
@@ -240,20 +233,13 @@ namespace CleanMaster.Services
         /// </summary>
         public void InstallUpdate(string installerPath)
         {
-            try
+            var startInfo = new System.Diagnostics.ProcessStartInfo
             {
-                var startInfo = new System.Diagnostics.ProcessStartInfo
-                {
-                    FileName = installerPath,
-                    UseShellExecute = true
-                };
-                System.Diagnostics.Process.Start(startInfo);
-                System.Environment.Exit(0);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+                FileName = installerPath,
+                UseShellExecute = true
+            };
+            System.Diagnostics.Process.Start(startInfo);
+            Environment.Exit(0);
         }
     }
 }
