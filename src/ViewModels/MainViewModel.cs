@@ -562,7 +562,7 @@ public class MainViewModel : ViewModelBase
         int cleaned = 0;
         int total = items.Count;
         
-        await System.Threading.Tasks.Task.Run(() =>
+        await Task.Run(() =>
         {
             for (int i = 0; i < items.Count; i++)
             {

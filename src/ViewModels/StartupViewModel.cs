@@ -119,7 +119,7 @@ public class StartupViewModel : ViewModelBase
             }
             else
             {
-                StatusMessage = $"❌ 禁用失败，可能需要管理员权限";
+                StatusMessage = "❌ 禁用失败，可能需要管理员权限";
             }
         }
         else
@@ -133,7 +133,7 @@ public class StartupViewModel : ViewModelBase
             }
             else
             {
-                StatusMessage = $"❌ 启用失败，请重试";
+                StatusMessage = "❌ 启用失败，请重试";
             }
         }
 

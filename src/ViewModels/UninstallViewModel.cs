@@ -139,7 +139,7 @@ public class UninstallViewModel : ViewModelBase
 
         if (ok)
         {
-            StatusMessage = $"✅ 已启动卸载程序，请按卸载向导完成操作后点击刷新";
+            StatusMessage = "✅ 已启动卸载程序，请按卸载向导完成操作后点击刷新";
         }
         else
         {
